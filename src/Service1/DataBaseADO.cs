@@ -1,0 +1,11 @@
+namespace KeyMaze2Service
+{
+    public class DataBaseADO
+    {
+
+        public DataBaseADO()
+        {
+        }
+
+    }
+}
