@@ -53,6 +53,7 @@ namespace KeyMaze2Service
         [OperationContract]
         bool UpdateSport(Sport sport);
 
+        [FaultContract(typeof(ExceptionFault))]
         [OperationContract]
         bool DeleteSport(int key);
 

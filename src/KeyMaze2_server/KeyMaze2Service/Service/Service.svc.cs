@@ -15,6 +15,7 @@ using Workflow;
 
 namespace KeyMaze2Service
 {
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class Service : DataBase, IService, IClientAccessPolicy
     {
         #region Constructeurs
@@ -51,6 +52,26 @@ namespace KeyMaze2Service
         /// <returns></returns>
         public List<Performance> getPerformances()
         {
+            return getPerformances("");
+        }
+
+        /// <summary>
+        /// Fonction qui retourne l'entrée de la classe performance de clé donnée
+        /// </summary>
+        /// <param name="key"></param>
+        /// <returns></returns>
+        public Performance getPerformance(int key)
+        {
+            return getPerformances(" WHERE KEYMAZE.K_PRIMAIRE = " + key).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Liste des performances, filtrée par la clause WHERE donnée
+        /// </summary>
+        /// <param name="sWhere"></param>
+        /// <returns></returns>
+        private List<Performance> getPerformances(string sWhere)
+        {
             string sQuery = "";
             try
             {
@@ -60,6 +81,7 @@ namespace KeyMaze2Service
                 sQuery += ", KEYMAZE.K_DATE_PERF, KEYMAZE.K_TEMPS, KEYMAZE.K_DISTANCE, KEYMAZE.K_VITMOY, KEYMAZE.K_VITMAX, KEYMAZE.K_COMMENT, KEYMAZE.K_GPS, KEYMAZE.K_WAYPOINT ";
                 sQuery += ",KEYMAZE.K_CADMOY, KEYMAZE.K_CADMAX, KEYMAZE.K_FCMOY, KEYMAZE.K_FCMAX, KEYMAZE.K_KCAL ";
                 sQuery += "FROM (SPORT INNER JOIN (LIEU INNER JOIN (KEYMAZE LEFT JOIN SOUS_LIEU ON KEYMAZE.K_KEY_SOUSLIEU = SOUS_LIEU.S_PRIMAIRE) ON LIEU.L_PRIMAIRE = KEYMAZE.K_KEY_LIEU) ON SPORT.P_PRIMAIRE = KEYMAZE.K_KEY_SPORT) LEFT JOIN TYPE ON KEYMAZE.K_KEY_TYPE = TYPE.T_PRIMAIRE";
+                sQuery += sWhere;
 
                 ExecuteReader(sQuery);
 
@@ -71,7 +93,7 @@ namespace KeyMaze2Service
                         L_lieu = getString(2),
                         S_lieu = getString(3),
                         T_type = getString(4),
-                        T_couleur = getDouble(5),
+                        T_couleur = getInt(5),
                         K_date_perf = getDate(6),
                         K_temps = getInt(7),
                         K_distance = getInt(8),
@@ -892,8 +914,8 @@ namespace KeyMaze2Service
             int cs = 3 + nbSession * 2 ^ 0x80 ^ nbSession; //Checksum
             for (int i = 1; i <= nbSession; i++)
             {
-                var nbTimer = int.Parse(m_strDataOut.Split(' ')[i * 31 - 1]);
-                var nbMarkers = int.Parse(m_strDataOut.Split(' ')[i * 31]);
+                var nbTimer = int.Parse(m_strDataOut.Split(' ')[i * 31 - 1], System.Globalization.NumberStyles.HexNumber);
+                var nbMarkers = int.Parse(m_strDataOut.Split(' ')[i * 31], System.Globalization.NumberStyles.HexNumber);
                 sb.Append((char)nbTimer).Append((char)nbMarkers);
                 cs = cs ^ nbTimer ^ nbMarkers;                
             }
@@ -1029,12 +1051,12 @@ namespace KeyMaze2Service
                 newPath = System.IO.Path.GetDirectoryName(_myAssembly.Location);
 
                 if (bddName == "Base")
-                    sPath = newPath + "\\Keymaze.mdb";
+                    sPath = Path.Combine(newPath, "Keymaze.mdb");
                 else
-                    sPath = newPath + "\\Keymaze" + bddName + ".mdb";
+                    sPath = Path.Combine(newPath, "Keymaze" + bddName + ".mdb");
 
                 if (!File.Exists(sPath))
-                    sPath = newPath + "\\Keymaze.mdb";
+                    sPath = Path.Combine(newPath, "Keymaze.mdb");
 
                 Close();
                 Init(sPath, "DATABASE_PASSWORD_PLACEHOLDER");

@@ -1,0 +1,4 @@
+// Espace de noms des journaux, cité par Controllers/IMyService.cs (rien n'y est encore utilisé)
+namespace KeyMaze2Service.Logs
+{
+}
