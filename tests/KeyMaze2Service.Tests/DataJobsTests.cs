@@ -157,6 +157,12 @@ namespace KeyMaze2Service.Tests
             Assert.Equal(objPerf.K_comment, objUne.K_comment);
             Assert.Equal(objPerf.K_vitmoy, objUne.K_vitmoy);
 
+            // Sans sous-lieu ni type
+            Assert.True(m_objService.InsertPerformance(new Performance { K_Key_Sport = intSport, K_Key_Lieu = intLieu, K_date_perf = new DateTime(2026, 12, 27), K_distance = 5000, K_comment = "Sans sous-lieu" }));
+            Performance objSans = m_objService.getPerformances().Single(p => p.K_comment == "Sans sous-lieu");
+            Assert.Equal(new[] { "Course", "Lac", "", "" }, new[] { objSans.P_sport, objSans.L_lieu, objSans.S_lieu, objSans.T_type });
+            Assert.True(m_objService.DeletePerformance(objSans.K_primaire));
+
             FaultException objFault = Assert.ThrowsAny<FaultException>(() => m_objService.DeleteSport(intSport));
             Assert.Equal("ERR-004.001", objFault.Message);
 
@@ -177,6 +183,9 @@ namespace KeyMaze2Service.Tests
         {
             m_objService.InsertSport(new Sport { P_sport = "Natation" });
             Assert.Equal(m_objService.getSports().Count, m_objService.getQueryCount("SELECT COUNT(*) FROM SPORT"));
+            Assert.Equal(0, m_objService.getQueryCount("SELECT COUNT(*) FROM KEYMAZE WHERE KEYMAZE.K_KEY_SPORT = 0"));
+            // Une requête d'une autre forme n'est pas exécutée
+            Assert.ThrowsAny<FaultException>(() => m_objService.getQueryCount("SELECT P_PRIMAIRE FROM SPORT"));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Text;
+using System.Text.RegularExpressions;
 using KeyMaze2Service.Model;
 using System.Threading;
 using SerialPort;
@@ -37,10 +38,13 @@ namespace KeyMaze2Service
         /// <summary>
         /// Fonction qui retourne le nombre d'enregistrements pour une requete donnée
         /// </summary>
-        /// <param name="query"></param>
+        /// <param name="query">SELECT COUNT(*) FROM TABLE [WHERE [TABLE.]CHAMP = entier], seule forme exécutée</param>
         /// <returns></returns>
         public double getQueryCount(string query)
         {
+            if (!Regex.IsMatch(query ?? "", @"^\s*SELECT\s+COUNT\(\*\)\s+FROM\s+(KEYMAZE|SPORT|LIEU|SOUS_LIEU|TYPE)(\s+WHERE\s+(\1\.)?\w+\s*=\s*[0-9]+)?\s*$", RegexOptions.IgnoreCase))
+                throw new FaultException();
+
             ExecuteReader(query);
             Read();
             return getInt(0);
@@ -132,8 +136,8 @@ namespace KeyMaze2Service
                 sQuery += "VALUES(";
                 sQuery += performance.K_Key_Sport + ",";
                 sQuery += performance.K_Key_Lieu + ",";
-                sQuery += performance.K_Key_Souslieu + ",";
-                sQuery += performance.K_Key_Type + ",";
+                sQuery += (performance.K_Key_Souslieu.HasValue ? performance.K_Key_Souslieu.ToString() : "Null") + ",";
+                sQuery += (performance.K_Key_Type.HasValue ? performance.K_Key_Type.ToString() : "Null") + ",";
                 sQuery += "'" + (performance.K_temps.HasValue ? performance.K_temps.ToString() : "0") + "',";
                 sQuery += "'" + performance.K_distance + "',";
                 sQuery += "'" + (performance.K_vitmoy.HasValue ? performance.K_vitmoy.Value.ToString("0.00") : "0") + "',";
