@@ -1,4 +1,4 @@
-// Espace de noms des journaux, cité par Controllers/IMyService.cs (rien n'y est encore utilisé)
+// Espace de noms des journaux, cité par Controllers/IService.cs (rien n'y est encore utilisé)
 namespace KeyMaze2Service.Logs
 {
 }
