@@ -755,9 +755,9 @@ namespace KeyMaze2Service
                     }
 
                     if (getWP)
-                        Workflow.WorkflowController.Begin(WorkflowWP());
+                        WorkflowController.Begin(WorkflowWP());
                     else
-                        Workflow.WorkflowController.Begin(WorkflowKeyMaze300());
+                        WorkflowController.Begin(WorkflowKeyMaze300());
 
                     while (!m_blnFinished)
                     {
@@ -792,9 +792,9 @@ namespace KeyMaze2Service
                     }
 
                     if (getWP)
-                        Workflow.WorkflowController.Begin(WorkflowWP());
+                        WorkflowController.Begin(WorkflowWP());
                     else
-                        Workflow.WorkflowController.Begin(WorkflowKeyMaze500());
+                        WorkflowController.Begin(WorkflowKeyMaze500());
 
                     while (!m_blnFinished)
                     {
@@ -980,11 +980,7 @@ namespace KeyMaze2Service
         /// <returns></returns>
         public string getVersion()
         {
-            Assembly _myAssembly;
-
-            _myAssembly = Assembly.GetExecutingAssembly();
-
-            System.Diagnostics.FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(_myAssembly.Location);
+            System.Diagnostics.FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             return fileVersionInfo.FileVersion;
         }
         #endregion
@@ -1045,22 +1041,18 @@ namespace KeyMaze2Service
         public void selectDataBase(string bddName)
         {
             string sPath = "";
-            string newPath = "";
+            string sDirectory = "";
             try
             {
-                Assembly _myAssembly;
-
-                _myAssembly = Assembly.GetExecutingAssembly();
-
-                newPath = System.IO.Path.GetDirectoryName(_myAssembly.Location);
+                sDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 if (bddName == "Base")
-                    sPath = Path.Combine(newPath, "Keymaze.mdb");
+                    sPath = Path.Combine(sDirectory, "Keymaze.mdb");
                 else
-                    sPath = Path.Combine(newPath, "Keymaze" + bddName + ".mdb");
+                    sPath = Path.Combine(sDirectory, "Keymaze" + bddName + ".mdb");
 
                 if (!File.Exists(sPath))
-                    sPath = Path.Combine(newPath, "Keymaze.mdb");
+                    sPath = Path.Combine(sDirectory, "Keymaze.mdb");
 
                 Close();
                 Init(sPath, "DATABASE_PASSWORD_PLACEHOLDER");
@@ -1068,14 +1060,14 @@ namespace KeyMaze2Service
             }
             catch (Exception ex)
             {
-                SendReportError("Service.selectDataBase", ex.Message, ex.StackTrace, sPath + " " + newPath);
+                SendReportError("Service.selectDataBase", ex.Message, ex.StackTrace, sPath + " " + sDirectory);
                 throw new FaultException();
             }
         }
         #endregion
 
         #region Silverlight Cross Domain
-        public System.IO.Stream GetSilverlightPolicy()
+        public Stream GetSilverlightPolicy()
         {
             string result = @"<?xml version=""1.0"" encoding=""utf-8""?>
             <access-policy>

@@ -14,7 +14,7 @@ namespace KeyMaze2Service
     {
         [OperationContract]
         [WebGet(UriTemplate = @"/clientaccesspolicy.xml")]
-        System.IO.Stream GetSilverlightPolicy();
+        Stream GetSilverlightPolicy();
     }
 
     [ServiceContract ]
